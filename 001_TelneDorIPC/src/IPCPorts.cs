@@ -1,0 +1,7 @@
+namespace TelneDor.IPC
+{
+    public static class IPCPorts
+    {
+        public static int PLCService = 52984;
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace TelneDor.OPC.DA.Exceptions
+{
+    /// <summary>
+    /// Carries only a message; it adds nothing to Exception.
+    /// </summary>
+    public class UseUAClientException : Exception
+    {
+        public UseUAClientException(string str) : base(str)
+        {
+        }
+    }
+}
