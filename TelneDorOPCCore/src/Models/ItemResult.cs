@@ -1,0 +1,6 @@
+namespace TelneDor.OPC.Core.Models
+{
+    public class ItemResult
+    {
+    }
+}
