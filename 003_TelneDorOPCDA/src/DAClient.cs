@@ -428,7 +428,7 @@ namespace TelneDor.OPC.DA
 
                     group.RemoveItems(itemsToRemove);
                     Logger.Info("Removed item " + objItem.ItemName + " from subscription on " + objSubscription.ServerUrl);
-                    RemoveItemFromInternalCollections(objItem, objSubscription);
+                    RemoveItemFromInternalCollections(cachedItemToRemove, objSubscription);
 
                 }
                 catch (Exception e)
