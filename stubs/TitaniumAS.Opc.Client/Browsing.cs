@@ -1,4 +1,4 @@
-// Stand-in for the OPC DA client library and its servers; see Plant.cs.
+// Stand-in for the OPC DA client library and its servers; see Common.cs.
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
@@ -22,7 +22,7 @@ namespace TitaniumAS.Opc.Client.Da.Browsing
         public OpcDaBrowseElement[] GetElements(string itemId, object filter = null, object propertiesQuery = null)
         {
             var server = _server.Find() ?? throw new InvalidOperationException("The server is gone");
-            var children = itemId == null ? server["items"] : Plant.FindItem(server["items"], itemId)?["children"];
+            var children = itemId == null ? server["items"] : DaPlant.FindItem(server["items"], itemId)?["children"];
             return (children ?? new JArray()).Cast<JObject>().Select(c => new OpcDaBrowseElement
             {
                 Name = (string)c["name"],

@@ -1,4 +1,4 @@
-// Stand-in for the OPC DA client library and its servers; see Plant.cs.
+// Stand-in for the OPC DA client library and its servers; see Common.cs.
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -44,7 +44,7 @@ namespace TitaniumAS.Opc.Client.Da
         public void Connect()
         {
             var server = Find() ?? throw new InvalidOperationException($"No OPC DA server {_progId ?? _clsid} on {_host}");
-            Uri = Plant.UriOf(server);
+            Uri = DaPlant.UriOf(server);
             _connected = true;
         }
 
@@ -53,7 +53,7 @@ namespace TitaniumAS.Opc.Client.Da
         /// </summary>
         internal JObject Find()
         {
-            return Plant.Servers().FirstOrDefault(s => Plant.SameHost((string)s["host"], _host) &&
+            return DaPlant.Servers().FirstOrDefault(s => DaPlant.SameHost((string)s["host"], _host) &&
                 (_progId != null ? (string)s["progId"] == _progId : Guid.Parse((string)s["clsid"]) == Guid.Parse(_clsid)));
         }
 
@@ -155,7 +155,7 @@ namespace TitaniumAS.Opc.Client.Da
             return definitions.Select(d =>
             {
                 var item = new OpcDaItem { ItemId = d.ItemId };
-                if (server == null || Plant.FindItem(server["items"], d.ItemId)?["value"] == null)
+                if (server == null || DaPlant.FindItem(server["items"], d.ItemId)?["value"] == null)
                 {
                     return new OpcDaItemResult { Item = item, Error = new HRESULT(unchecked((int)0xC0040007)) };
                 }
@@ -200,7 +200,7 @@ namespace TitaniumAS.Opc.Client.Da
             {
                 foreach (var item in _items.Keys.ToArray())
                 {
-                    var value = Plant.FindItem(server["items"], item.ItemId)?["value"];
+                    var value = DaPlant.FindItem(server["items"], item.ItemId)?["value"];
                     if (value == null || value.ToString() == _items[item]) continue;
                     _items[item] = value.ToString();
                     changed.Add(new OpcDaItemValue { Item = item, Value = ((JValue)value).Value, Timestamp = DateTimeOffset.Now });
