@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using TelneDor.OPC.Core.Extensions;
@@ -15,11 +14,11 @@ namespace TelneDor.Tests
     {
         private const string Url = "opcda://localhost/Sim.DA.1";
         private readonly GroupsDAClient _client = new GroupsDAClient();
-        private readonly BlockingCollection<MeterReadingEventArgs> _readings = new BlockingCollection<MeterReadingEventArgs>();
+        private readonly Readings _readings = new Readings();
 
         public DAClientTests()
         {
-            _client.Reading += (s, e) => _readings.Add(e);
+            _client.Reading += _readings.Add;
         }
 
         public void Dispose()
@@ -33,8 +32,8 @@ namespace TelneDor.Tests
             Write(new { da = new[] { DA("Sim.DA.1", Item("M1", "3.5"), Item("M2", "True"), Item("M3", "n/a")) } });
             Subscribe(Url, "M1", "M2", "M3");
 
-            Assert.Equal(new Dictionary<int, double> { { 1, 3.5 }, { 2, 1 } }, Take(2).ToDictionary(r => r.MeterId, r => r.MeterValue));
-            Assert.False(_readings.TryTake(out _, 500));
+            Assert.Equal(new Dictionary<int, double> { { 1, 3.5 }, { 2, 1 } }, _readings.Take(2).ToDictionary(r => r.MeterId, r => r.MeterValue));
+            Assert.True(_readings.None(500));
         }
 
         [Fact]
@@ -43,7 +42,7 @@ namespace TelneDor.Tests
             Write(new { da = new[] { DA("Sim DA 2", Item("M1", "4")) } });
             Subscribe("opcda://localhost/Sim DA 2", "M1");
 
-            Assert.Equal(4, Take(1)[0].MeterValue);
+            Assert.Equal(4, _readings.Take(1)[0].MeterValue);
         }
 
         [Theory]
@@ -63,13 +62,13 @@ namespace TelneDor.Tests
         {
             Write(new { da = new[] { DA("Sim.DA.1", Item("M1", "1"), Item("M2", "2")) } });
             var subscription = Subscribe(Url, "M1", "M2");
-            Take(2);
+            _readings.Take(2);
 
             _client.RemoveItemFromSubscription(subscription, new OPCItem { ItemName = "M1", ItemPath = "M1", MeterId = 1 });
             Assert.Equal(new[] { 2 }, _client.FindSubscriptionByName(subscription.Name).Items.Select(i => i.MeterId));
             Write(new { da = new[] { DA("Sim.DA.1", Item("M1", "5"), Item("M2", "6")) } });
-            Assert.Equal(2, Take(1)[0].MeterId);
-            Assert.False(_readings.TryTake(out _, 500));
+            Assert.Equal(2, _readings.Take(1)[0].MeterId);
+            Assert.True(_readings.None(500));
 
             _client.RemoveItemFromSubscription(subscription, new OPCItem { ItemName = "M2", ItemPath = "M2", MeterId = 2 });
             Assert.False(_client.CheckIfSubscriptionExists(subscription.Name));
@@ -97,17 +96,6 @@ namespace TelneDor.Tests
             };
             _client.AddSubscription(subscription);
             return subscription;
-        }
-
-        private List<MeterReadingEventArgs> Take(int count)
-        {
-            var readings = new List<MeterReadingEventArgs>();
-            while (readings.Count < count)
-            {
-                Assert.True(_readings.TryTake(out var reading, 5000), "no reading came");
-                readings.Add(reading);
-            }
-            return readings;
         }
 
         private class GroupsDAClient : DAClient

@@ -1,6 +1,10 @@
 using Newtonsoft.Json;
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using TelneDor.OPC.Core.Models;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,7 +21,7 @@ namespace TelneDor.Tests
         public static void Write(object plant)
         {
             var path = Path.Combine(Folder, "plant.json");
-            File.WriteAllText(path + ".tmp", JsonConvert.SerializeObject(plant));
+            File.WriteAllText(path + ".tmp", JsonConvert.SerializeObject(plant, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
             File.Copy(path + ".tmp", path, true);
             Environment.SetEnvironmentVariable("OPC_PLANT_FILE", path);
         }
@@ -30,6 +34,45 @@ namespace TelneDor.Tests
         public static object Item(string itemId, object value)
         {
             return new { itemId, name = itemId, value };
+        }
+
+        public static object UA(string url, string certificate, object[] users, params object[] nodes)
+        {
+            return new { url, name = "Test PLC", certificate, users, nodes };
+        }
+
+        public static object Node(string nodeId, object value, params object[] children)
+        {
+            return new { nodeId, name = nodeId.Split('.', '=').Last(), value, children };
+        }
+    }
+
+    /// <summary>
+    /// Collects the readings that an OPC client raises.
+    /// </summary>
+    internal class Readings
+    {
+        private readonly BlockingCollection<MeterReadingEventArgs> _readings = new BlockingCollection<MeterReadingEventArgs>();
+
+        public void Add(object sender, MeterReadingEventArgs e)
+        {
+            _readings.Add(e);
+        }
+
+        public List<MeterReadingEventArgs> Take(int count, int timeoutMs = 5000)
+        {
+            var readings = new List<MeterReadingEventArgs>();
+            while (readings.Count < count)
+            {
+                Assert.True(_readings.TryTake(out var reading, timeoutMs), "no reading came");
+                readings.Add(reading);
+            }
+            return readings;
+        }
+
+        public bool None(int timeoutMs)
+        {
+            return !_readings.TryTake(out _, timeoutMs);
         }
     }
 }
