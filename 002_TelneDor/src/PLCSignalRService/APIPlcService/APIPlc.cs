@@ -94,7 +94,7 @@ namespace PLCSignalRService.APIPlcService {
         
         /// <remarks/>
         public System.Threading.Tasks.Task<S_OPCItem[]> GetSubscriptionItemsAsync(bool IsPartial) {
-            return base.Channel.GetSubscriptionItemsAsync(IsPartial);
+            return System.Threading.Tasks.Task.Run(() => base.Channel.GetSubscriptionItems(IsPartial));
         }
         
         /// <remarks/>
@@ -104,7 +104,7 @@ namespace PLCSignalRService.APIPlcService {
         
         /// <remarks/>
         public System.Threading.Tasks.Task<bool> MeterReadingAsync(int iMeterID, double dReading) {
-            return base.Channel.MeterReadingAsync(iMeterID, dReading);
+            return System.Threading.Tasks.Task.Run(() => base.Channel.MeterReading(iMeterID, dReading));
         }
     }
 }
