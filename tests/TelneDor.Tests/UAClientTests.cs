@@ -15,7 +15,7 @@ namespace TelneDor.Tests
     public class UAClientTests : IDisposable
     {
         private const string Url = "opc.tcp://localhost:4840";
-        private static readonly string Certificate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "server.der");
+        internal static readonly string Certificate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "server.der");
         private static readonly object[] Operator = { new { username = "operator", password = "secret" } };
         private readonly string _folder = Path.Combine(Folder, Guid.NewGuid().ToString());
         private readonly Readings _readings = new Readings();
@@ -136,14 +136,23 @@ namespace TelneDor.Tests
 
         private UAClient Client(bool acceptAll = false, ICertificateHandler handler = null, params IUACredential[] credentials)
         {
-            _configuration = UAClient.BuildApplicationConfiguration(false);
-            var security = _configuration.SecurityConfiguration;
-            security.ApplicationCertificate.StorePath = Path.Combine(_folder, "own");
-            security.TrustedPeerCertificates.StorePath = Path.Combine(_folder, "trusted");
-            security.RejectedCertificateStore.StorePath = Path.Combine(_folder, "rejected");
+            _configuration = Configuration(_folder);
             _client = new UAClient("test", credentials, acceptAll, 5000, handler, _configuration);
             _client.Reading += _readings.Add;
             return _client;
+        }
+
+        /// <summary>
+        /// The service's configuration with its certificate stores in this folder.
+        /// </summary>
+        internal static ApplicationConfiguration Configuration(string folder)
+        {
+            var configuration = UAClient.BuildApplicationConfiguration(false);
+            var security = configuration.SecurityConfiguration;
+            security.ApplicationCertificate.StorePath = Path.Combine(folder, "own");
+            security.TrustedPeerCertificates.StorePath = Path.Combine(folder, "trusted");
+            security.RejectedCertificateStore.StorePath = Path.Combine(folder, "rejected");
+            return configuration;
         }
 
         private class Handler : ICertificateHandler
