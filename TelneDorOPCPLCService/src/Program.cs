@@ -16,19 +16,8 @@ namespace TelneDor.OPC.PLCService
     {
         public static void Main()
         {
-            var settings = ConfigurationManager.AppSettings;
-            var credentials = JsonConvert.DeserializeObject<List<UACredential>>(settings["UACredentials"]);
-            var clients = JsonConvert.DeserializeObject<List<Customer>>(settings["Customers"]).Select(customer => new PLCClient(
-                customer,
-                credentials,
-                settings["AuthUrl"],
-                (OpcProtocol)Enum.Parse(typeof(OpcProtocol), settings["OpcProtocol"]),
-                bool.Parse(settings["ReplaceLocalhost"]),
-                bool.Parse(settings["UaAcceptUntrustedServerCert"]),
-                ushort.Parse(settings["UaMinKeyLength"]),
-                int.Parse(settings["OpcServerTimeoutMs"]),
-                new CertificateHandler()
-                )).ToList();
+            var customers = JsonConvert.DeserializeObject<List<Customer>>(ConfigurationManager.AppSettings["Customers"]);
+            var clients = customers.Select(CreateClient).ToList();
 
             var cancellation = new CancellationTokenSource();
             new ProcessMethodsServer().StartWebServerForRemoteControl(cancellation.Token);
@@ -43,6 +32,25 @@ namespace TelneDor.OPC.PLCService
             stop.Wait();
             cancellation.Cancel();
             clients.ForEach(c => c.Dispose());
+        }
+
+        /// <summary>
+        /// A PLCClient for this customer from the settings of the program's config.
+        /// </summary>
+        public static PLCClient CreateClient(ICustomer customer)
+        {
+            var settings = ConfigurationManager.AppSettings;
+            return new PLCClient(
+                customer,
+                JsonConvert.DeserializeObject<List<UACredential>>(settings["UACredentials"]),
+                settings["AuthUrl"],
+                (OpcProtocol)Enum.Parse(typeof(OpcProtocol), settings["OpcProtocol"]),
+                bool.Parse(settings["ReplaceLocalhost"]),
+                bool.Parse(settings["UaAcceptUntrustedServerCert"]),
+                ushort.Parse(settings["UaMinKeyLength"]),
+                int.Parse(settings["OpcServerTimeoutMs"]),
+                new CertificateHandler()
+                );
         }
     }
 }

@@ -13,7 +13,7 @@ using static TelneDor.Tests.TestPlant;
 namespace TelneDor.Tests
 {
     /// <summary>
-    /// PLCClient against the web application's stand-in, started on the port of App.config.
+    /// PLCClient against the web application's stand-in, started on the port of the configs.
     /// </summary>
     public class PLCClientTests : IDisposable
     {
@@ -27,7 +27,7 @@ namespace TelneDor.Tests
         public PLCClientTests()
         {
             WriteMeters();
-            _web = Process.Start(new ProcessStartInfo("mono", $"APIPlcService.exe http://127.0.0.1:8734/ \"{_meters}\"")
+            _web = Process.Start(new ProcessStartInfo("mono", $"APIPlcService.exe http://127.0.0.1:8733/ \"{_meters}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -78,10 +78,42 @@ namespace TelneDor.Tests
             Assert.False(_output.TryTake(out _, 1000));
         }
 
-        private PLCClient Client()
+        [Fact]
+        public void BrowsingGoesToUAOrDAByTheUrl()
         {
-            var customer = new Customer { Name = "Acme", Username = "acme", Password = "acme-secret" };
-            return _client = new PLCClient(customer, new UACredential[0], "http://127.0.0.1:8734/login", OpcProtocol.UADA, false, true, 2048, 5000, new CertificateHandler());
+            WritePlant(1);
+            var client = Client();
+
+            Assert.Equal("Test PLC " + UaUrl, string.Join(",", client.GetOPCServers("opc.tcp://localhost").Select(s => s.ProgID + " " + s.Url)));
+            Assert.Equal("Sim.DA.1 " + DaUrl, string.Join(",", client.GetOPCServers("localhost").Select(s => s.ProgID + " " + s.Url)));
+            Assert.Equal("ns=2;s=M1", client.GetOPCItems(null, UaUrl).Single().ItemName);
+            Assert.Equal("M1", client.GetOPCItems(null, DaUrl).Single().ItemName);
+        }
+
+        /// <summary>
+        /// Through the example program: under Mono, FormsAuthentication reads only a program's own
+        /// config, not that of the test assembly.
+        /// </summary>
+        [Theory]
+        [InlineData("acme", "Signed in: .ASPXAUTH=")]
+        [InlineData("nobody", "Sign-in failed: no forms cookie")]
+        public void SignInGivesTheFormsCookieOnlyForAKnownUser(string username, string expected)
+        {
+            WritePlant(1);
+            var example = Process.Start(new ProcessStartInfo("mono", $"Browse.exe Acme {username} localhost {DaUrl}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            });
+
+            Assert.Contains(expected, example.StandardOutput.ReadToEnd());
+        }
+
+        private PLCClient Client(string username = "acme")
+        {
+            var customer = new Customer { Name = "Acme", Username = username, Password = "acme-secret" };
+            return _client = new PLCClient(customer, new UACredential[0], "http://127.0.0.1:8733/login", OpcProtocol.UADA, false, true, 2048, 5000, new CertificateHandler());
         }
 
         /// <summary>
