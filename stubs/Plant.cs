@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace OpcStubs
 {
@@ -20,6 +21,30 @@ namespace OpcStubs
         {
             var plant = JObject.Parse(File.ReadAllText(FilePath));
             return (plant[section] as JArray ?? new JArray()).OfType<JObject>();
+        }
+
+        /// <summary>
+        /// A timer callback that, while active, reads a server from the plant and hands it to
+        /// update, or calls gone when the plant no longer has it. A plant file caught while it is
+        /// written is read again at the next tick.
+        /// </summary>
+        internal static TimerCallback Poll(Func<bool> active, Func<JObject> read, Action gone, Action<JObject> update)
+        {
+            return _ =>
+            {
+                if (!active()) return;
+                JObject server;
+                try
+                {
+                    server = read();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                if (server == null) gone();
+                else update(server);
+            };
         }
 
         /// <summary>

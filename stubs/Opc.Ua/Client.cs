@@ -175,7 +175,9 @@ namespace Opc.Ua.Client
         public void Create()
         {
             Id = (uint)Interlocked.Increment(ref _lastId);
-            _timer = new Timer(_ => Publish(), null, PublishingInterval, PublishingInterval);
+            var publish = Plant.Poll(() => PublishingEnabled, Session.ReadServer,
+                () => Session.OnPublishError(this, new ServiceResult(StatusCodes.BadNoCommunication, "The server is gone")), Publish);
+            _timer = new Timer(publish, null, PublishingInterval, PublishingInterval);
         }
 
         public void AddItem(MonitoredItem item)
@@ -210,23 +212,8 @@ namespace Opc.Ua.Client
             _timer?.Dispose();
         }
 
-        private void Publish()
+        private void Publish(JObject server)
         {
-            if (!PublishingEnabled) return;
-            JObject server;
-            try
-            {
-                server = Session.ReadServer();
-            }
-            catch (Exception)
-            {
-                return; // the plant file is being written; the next interval reads it again
-            }
-            if (server == null)
-            {
-                Session.OnPublishError(this, new ServiceResult(StatusCodes.BadNoCommunication, "The server is gone"));
-                return;
-            }
             foreach (var item in MonitoredItems.Where(i => i.ResolvedNodeId != null))
             {
                 item.Publish(UaPlant.FindNode(server, item.ResolvedNodeId)?["value"] as JValue);

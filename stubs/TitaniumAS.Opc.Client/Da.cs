@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using OpcStubs;
 using TitaniumAS.Opc.Client.Common;
 
 namespace TitaniumAS.Opc.Client.Da
@@ -118,7 +119,7 @@ namespace TitaniumAS.Opc.Client.Da
         {
             _server = server;
             Name = name;
-            _timer = new Timer(_ => Update());
+            _timer = new Timer(Plant.Poll(() => IsActive, server.Find, server.Lost, Update));
         }
 
         public string Name { get; }
@@ -178,23 +179,8 @@ namespace TitaniumAS.Opc.Client.Da
             _timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
-        private void Update()
+        private void Update(JObject server)
         {
-            if (!IsActive) return;
-            JObject server;
-            try
-            {
-                server = _server.Find();
-            }
-            catch (Exception)
-            {
-                return; // the plant file is being written; the next tick reads it again
-            }
-            if (server == null)
-            {
-                _server.Lost();
-                return;
-            }
             var changed = new List<OpcDaItemValue>();
             lock (_items)
             {
