@@ -21,8 +21,7 @@ namespace TelneDor.Tests
         public static void Write(object plant)
         {
             var path = Path.Combine(Folder, "plant.json");
-            File.WriteAllText(path + ".tmp", JsonConvert.SerializeObject(plant, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
-            File.Copy(path + ".tmp", path, true);
+            File.WriteAllText(path, JsonConvert.SerializeObject(plant, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
             Environment.SetEnvironmentVariable("OPC_PLANT_FILE", path);
         }
 
