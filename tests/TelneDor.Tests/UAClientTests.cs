@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using TelneDor.OPC.Core.Extensions;
 using TelneDor.OPC.Core.Models;
+using TelneDor.OPC.PLCService;
 using TelneDor.OPC.UA;
 using Xunit;
 using static TelneDor.Tests.TestPlant;
@@ -65,7 +66,8 @@ namespace TelneDor.Tests
         public void CredentialIsChosenByServerUrl(string serverUrl, string username, string password, bool connects)
         {
             WriteMeters(null, Operator, 1, 1);
-            var client = Client(false, null, new Credential("opc.tcp://other:4840", "operator", "wrong"), new Credential(serverUrl, username, password));
+            var client = Client(false, null, new UACredential { ServerUrl = "opc.tcp://other:4840", Username = "operator", Password = "wrong" },
+                new UACredential { ServerUrl = serverUrl, Username = username, Password = password });
 
             Assert.Equal(connects, Record.Exception(() => client.GetOPCItems(null, Url)) == null);
         }
@@ -165,20 +167,6 @@ namespace TelneDor.Tests
                 Asked = true;
                 return Accepts;
             }
-        }
-
-        private class Credential : IUACredential
-        {
-            public Credential(string serverUrl, string username, string password)
-            {
-                ServerUrl = serverUrl;
-                Username = username;
-                Password = password;
-            }
-
-            public string ServerUrl { get; }
-            public string Username { get; }
-            public string Password { get; }
         }
     }
 }
