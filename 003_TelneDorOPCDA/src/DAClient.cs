@@ -30,7 +30,7 @@ namespace TelneDor.OPC.DA
         {
             _custName = custName;
             _replaceLocahost = replaceLocalhost;
-            Logger = LogManager.GetCurrentClassLogger();
+            Logger = LogManager.GetLogger(custName + "_" + typeof(DAClient).FullName);
             Logger.SetCustomerName(custName);
         }
 
