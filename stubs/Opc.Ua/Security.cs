@@ -193,7 +193,7 @@ namespace Opc.Ua
         /// <summary>
         /// A certificate that has expired, is not yet valid or has a key shorter than the minimum is
         /// invalid; one that is not in the trusted store is untrusted. Either is refused unless a
-        /// CertificateValidation handler accepts it.
+        /// CertificateValidation handler accepts it, and a refused one is written to the rejected store.
         /// </summary>
         internal void Validate(SecurityConfiguration security, X509Certificate2 certificate)
         {
@@ -213,7 +213,9 @@ namespace Opc.Ua
             if (error == 0) return;
             var e = new CertificateValidationEventArgs(new ServiceResult(error, "Certificate of " + certificate.Subject), certificate);
             CertificateValidation?.Invoke(this, e);
-            if (!e.Accept) throw new ServiceResultException(error, "Certificate refused: " + certificate.Subject);
+            if (e.Accept) return;
+            X509Utils.AddToStore(certificate, security.RejectedCertificateStore.StoreType, security.RejectedCertificateStore.StorePath);
+            throw new ServiceResultException(error, "Certificate refused: " + certificate.Subject);
         }
     }
 }

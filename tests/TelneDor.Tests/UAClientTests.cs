@@ -40,23 +40,25 @@ namespace TelneDor.Tests
         }
 
         [Theory]
-        [InlineData(true, false, false, true, null)]
-        [InlineData(false, true, true, false, "rejected")]
-        [InlineData(false, false, true, true, "trusted")]
-        [InlineData(false, false, false, false, "rejected")]
-        public async Task ServerCertificateIsAcceptedOrRejected(bool acceptAll, bool alreadyRejected, bool handlerAccepts, bool connects, string store)
+        [InlineData(true, false, false, false, true, null)]
+        [InlineData(false, true, false, true, false, "rejected")]
+        [InlineData(false, false, true, true, false, "rejected")]
+        [InlineData(false, false, false, true, true, "trusted")]
+        [InlineData(false, false, false, false, false, "rejected")]
+        public async Task ServerCertificateIsAcceptedOrRejected(bool acceptAll, bool alreadyRejected, bool invalid, bool handlerAccepts, bool connects, string store)
         {
             WriteMeters(Certificate, null, 1, 1);
             var handler = new Handler { Accepts = handlerAccepts };
             var client = Client(acceptAll, handler);
             var security = _configuration.SecurityConfiguration;
             var certificate = new X509Certificate2(Certificate);
+            if (invalid) security.MinimumCertificateKeySize = 4096;
             if (alreadyRejected) X509Utils.AddToStore(certificate, "Directory", security.RejectedCertificateStore.StorePath);
 
             Assert.Equal(connects, Record.Exception(() => client.GetOPCItems(null, Url)) == null);
             Assert.Equal(store == "trusted", (await security.TrustedPeerCertificates.OpenStore().FindByThumbprint(certificate.Thumbprint)).Count == 1);
             Assert.Equal(store == "rejected", (await security.RejectedCertificateStore.OpenStore().FindByThumbprint(certificate.Thumbprint)).Count == 1);
-            Assert.Equal(!acceptAll && !alreadyRejected, handler.Asked);
+            Assert.Equal(!acceptAll && !alreadyRejected && !invalid, handler.Asked);
         }
 
         [Theory]
