@@ -23,18 +23,24 @@ namespace TelneDor.IPC
 
                         stream.Write(data, 0, data.Length);
                         stream.Flush();
+                        // The end of the request is the end of what this side sends.
+                        tcpClient.Client.Shutdown(SocketShutdown.Send);
 
                         byte[] responseData = new byte[8192];
                         StringBuilder responseBuilder = new StringBuilder();
+                        Decoder decoder = Encoding.UTF8.GetDecoder();
+                        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(responseData.Length)];
                         int bytes = 0;
                         do
                         {
                             bytes = stream.Read(responseData, 0, responseData.Length);
-                            responseBuilder.Append(Encoding.UTF8.GetString(responseData, 0, bytes));
+                            responseBuilder.Append(chars, 0, decoder.GetChars(responseData, 0, bytes, chars, 0));
                         }
-                        while (stream.DataAvailable);
+                        while (bytes > 0);
 
-                        return JsonConvert.DeserializeObject<T>(responseBuilder.ToString());
+                        // No reply, when the service failed, is answered like an unreachable service.
+                        T response = JsonConvert.DeserializeObject<T>(responseBuilder.ToString());
+                        return response == null ? new T() : response;
                     }
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -6,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using NLog;
 
 namespace TelneDor.IPC
@@ -70,23 +72,27 @@ namespace TelneDor.IPC
                     byte[] data = new byte[8192];
 
                     StringBuilder packetBuilder = new StringBuilder();
+                    Decoder decoder = Encoding.UTF8.GetDecoder();
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(data.Length)];
 
                     int bytes = 0;
                     do
                     {
                         bytes = stream.Read(data, 0, data.Length);
-                        packetBuilder.Append(Encoding.UTF8.GetString(data, 0, bytes));
+                        packetBuilder.Append(chars, 0, decoder.GetChars(data, 0, bytes, chars, 0));
                     }
-                    while (stream.DataAvailable);
+                    while (bytes > 0);
 
                     IPCPacket packet = JsonConvert.DeserializeObject<IPCPacket>(packetBuilder.ToString());
 
                     MethodInfo method = FindServiceMethod(packet.MethodName);
 
+                    // JSON gives numbers as long and objects as JObject; each becomes the parameter's type.
                     string response = JsonConvert.SerializeObject(
                         method.Invoke(
                             this,
-                            packet.Parameters
+                            packet.Parameters?.Select((parameter, i) => parameter == null ? null
+                                : JToken.FromObject(parameter).ToObject(method.GetParameters()[i].ParameterType)).ToArray()
                             )
                         );
 
@@ -98,7 +104,7 @@ namespace TelneDor.IPC
             }
             catch (Exception e)
             {
-                Console.WriteLine("Exception: {0}", e.ToString());
+                _logger.Error(e, "Error answering a remote instruction");
             }
         }
 
