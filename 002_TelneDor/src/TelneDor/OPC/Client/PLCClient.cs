@@ -99,10 +99,13 @@ namespace TelneDor.OPC.Client
                 catch (WebException webException)
                 {
                     Logger.Error($"Error taking meter reading for Meter '{e.MeterId}', value '{e.MeterValue}'. {webException.Message} + {webException.Status}");
+                    // A failed call can leave the client faulted, and disposing a faulted client throws.
+                    client.Abort();
                 }
                 catch (Exception ex)
                 {
                     Logger.Error($"Error taking meter reading for Meter '{e.MeterId}', value '{e.MeterValue}'. {ex.Message}");
+                    client.Abort();
                 }
             }
 
@@ -172,6 +175,7 @@ namespace TelneDor.OPC.Client
                 catch (Exception ex)
                 {
                     Logger.Error(ex, $"AuthUrl: {_authUrl}");
+                    client.Abort();
                     // If the list cannot be fetched, this returns before the timer is enabled, so
                     // no periodic updates run.
                     return;
