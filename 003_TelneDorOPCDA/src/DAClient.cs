@@ -172,7 +172,7 @@ namespace TelneDor.OPC.DA
                             ItemName = p.ItemId,
                             ItemPath = "",
                             PropertyId = p.PropertyId,
-                            Value = p.Value.ToString(),
+                            Value = p.Value?.ToString(),
                             ResultID = new ItemResult()
                         }).ToList()
                     }).ToList();
@@ -304,9 +304,8 @@ namespace TelneDor.OPC.DA
                             AddItemToInternalCollections(objItem, objSubscription);
                         }
                     }
-                    // All() is true for an empty result set, so a subscription with no items also
-                    // has its group removed.
-                    if (results.All(r => r.Error.Failed)) objSrv.RemoveGroup(group);  //failed to add all; remove
+                    // A subscription with no items keeps its group, so UpdateSubscription can add to it.
+                    if (results.Any() && results.All(r => r.Error.Failed)) objSrv.RemoveGroup(group);  //failed to add all; remove
                 }
                 catch (Exception e)
                 {
@@ -350,7 +349,7 @@ namespace TelneDor.OPC.DA
                         else
                         {
                             Logger.Error($"Unable to parse the meter value '{v.Value}' for Meter Id: {meter}");
-                            return;
+                            continue;
                         }
                         Reading?.Invoke(this, new MeterReadingEventArgs(meter, meterValue, v.Timestamp));
                         Logger.Info($"Meter Reading: {meterValue} | {v.OPCTagName} | {meter}");
@@ -384,7 +383,7 @@ namespace TelneDor.OPC.DA
                     // Unlike the other lookups, the group name is matched case-insensitively here.
                     OpcDaGroup group = objSrv.Groups.First(g => string.Equals(g.Name, objSubs.Name, StringComparison.OrdinalIgnoreCase));
                     group.ItemsChanged -= null;
-                    group.ValuesChanged -= null;
+                    group.ValuesChanged -= objSrv_ValuesChanged;
                     objSrv.RemoveGroup(group);
                     return true;
                 }
@@ -459,12 +458,12 @@ namespace TelneDor.OPC.DA
             Logger.Error($"{_custName}: {svr?.Uri} - Server State Changed to {args.IsConnected}");
             if (!args.IsConnected && svr != null)
             {
-                svr.ConnectionStateChanged -= null;
-                foreach (var grp in svr.Groups) { grp.ValuesChanged -= null; grp.ItemsChanged -= null; }
+                svr.ConnectionStateChanged -= objSrv_ServerStateChanged;
+                foreach (var grp in svr.Groups) { grp.ValuesChanged -= objSrv_ValuesChanged; grp.ItemsChanged -= null; }
                 svr.Dispose();
-                // The key is rebuilt from the server Uri, lowercased the same way GetServerObject
-                // lowercases its key.
-                _dctOPCServers.TryRemove(svr.Uri.ToString().ToLower(), out var outVal);
+                // The entry is found by the server itself, since the URL it is cached under may
+                // differ from its Uri (another host name, or a server opened by CLSID).
+                foreach (var entry in _dctOPCServers.Where(e => e.Value == svr)) _dctOPCServers.TryRemove(entry.Key, out var outVal);
             }
         }
 
@@ -478,8 +477,8 @@ namespace TelneDor.OPC.DA
             Reading = null;
             foreach (var server in _dctOPCServers?.Values)
             {
-                server.ConnectionStateChanged -= null;
-                foreach (var grp in server.Groups) { grp.ValuesChanged -= null; grp.ItemsChanged -= null; }
+                server.ConnectionStateChanged -= objSrv_ServerStateChanged;
+                foreach (var grp in server.Groups) { grp.ValuesChanged -= objSrv_ValuesChanged; grp.ItemsChanged -= null; }
                 server.Disconnect();
                 server.Dispose();
             }

@@ -68,8 +68,12 @@ namespace TitaniumAS.Opc.Client.Da
             ConnectionStateChanged?.Invoke(this, new OpcDaServerConnectionStateChangedEventArgs(false));
         }
 
+        /// <summary>
+        /// Throws once the server is disconnected.
+        /// </summary>
         public OpcDaGroup AddGroup(string name)
         {
+            if (!_connected) throw new InvalidOperationException("The server is not connected");
             var group = new OpcDaGroup(this, name);
             lock (_groups) _groups.Add(group);
             return group;

@@ -29,10 +29,10 @@ namespace TelneDor.Tests
         [Fact]
         public void ReadingsAreRaisedForDoublesAndBooleansButNotForOtherValues()
         {
-            Write(new { da = new[] { DA("Sim.DA.1", Item("M1", "3.5"), Item("M2", "True"), Item("M3", "n/a")) } });
-            Subscribe(Url, "M1", "M2", "M3");
+            Write(new { da = new[] { DA("Sim.DA.1", Item("M1", "3.5"), Item("M2", "True"), Item("M3", "n/a"), Item("M4", "2")) } });
+            Subscribe(Url, "M1", "M2", "M3", "M4");
 
-            Assert.Equal(new Dictionary<int, double> { { 1, 3.5 }, { 2, 1 } }, _readings.Take(2).ToDictionary(r => r.MeterId, r => r.MeterValue));
+            Assert.Equal(new Dictionary<int, double> { { 1, 3.5 }, { 2, 1 }, { 4, 2 } }, _readings.Take(3).ToDictionary(r => r.MeterId, r => r.MeterValue));
             Assert.True(_readings.None(500));
         }
 
@@ -43,6 +43,20 @@ namespace TelneDor.Tests
             Subscribe("opcda://localhost/Sim DA 2", "M1");
 
             Assert.Equal(4, _readings.Take(1)[0].MeterValue);
+        }
+
+        [Fact]
+        public void AServerThatWentAwayIsConnectedAgain()
+        {
+            Write(new { da = new[] { DA("Sim.DA.1", Item("M1", "1")) } });
+            Subscribe("opcda://127.0.0.1/Sim.DA.1", "M1");
+            _readings.Take(1);
+            Write(new { da = new object[0] });
+            Assert.True(_readings.None(500));
+
+            Write(new { da = new[] { DA("Sim.DA.1", Item("M1", "2")) } });
+            Subscribe("opcda://127.0.0.1/Sim.DA.1", "M1");
+            Assert.Equal(2, _readings.Take(1)[0].MeterValue);
         }
 
         [Theory]
@@ -82,6 +96,17 @@ namespace TelneDor.Tests
 
             Assert.Empty(_client.Groups(Url));
             Assert.False(_client.CheckIfSubscriptionExists(subscription.Name));
+        }
+
+        [Fact]
+        public void UpdatingANewSubscriptionWithoutItemsSubscribesTheItem()
+        {
+            Write(new { da = new[] { DA("Sim.DA.1", Item("M1", "2")) } });
+            var subscription = new OPCSubscription { Name = Url.GetSubscriptionName(100), ServerUrl = Url, UpdateRate = 100, Items = new List<OPCItem>() };
+            _client.UpdateSubscription(subscription, new OPCItem { ItemName = "M1", ItemPath = "M1", MeterId = 1 });
+
+            Assert.Equal(2, _readings.Take(1)[0].MeterValue);
+            Assert.True(_client.CheckIfSubscriptionExists(subscription.Name));
         }
 
         private OPCSubscription Subscribe(string url, params string[] itemIds)
