@@ -232,7 +232,7 @@ namespace TelneDor.OPC.UA
 
             try
             {
-                AddServersToCollection(colServers, hostName);
+                AddServersToCollection(colServers, hostName, endpointConfiguration);
             }
             catch (Exception ex)
             {
@@ -246,7 +246,7 @@ namespace TelneDor.OPC.UA
                 try
                 {
                     hostName += "/discovery";
-                    AddServersToCollection(colServers, hostName);
+                    AddServersToCollection(colServers, hostName, endpointConfiguration);
                 }
                 catch (Exception ex)
                 {
@@ -256,12 +256,12 @@ namespace TelneDor.OPC.UA
             return colServers;
         }
 
-        private void AddServersToCollection(List<OPCServers> colServers, string strHostName)
+        private void AddServersToCollection(List<OPCServers> colServers, string strHostName, EndpointConfiguration endpointConfiguration)
         {
             var uriHostName = new Uri(strHostName);
             Logger.Info($"Checking for servers at {uriHostName}");
 
-            using (var client = DiscoveryClient.Create(_configuration, uriHostName))
+            using (var client = DiscoveryClient.Create(uriHostName, endpointConfiguration))
             {
                 var servers = client.FindServers(null);
                 // Each discovery URL of each server becomes one entry, and selecting its endpoint
@@ -271,7 +271,7 @@ namespace TelneDor.OPC.UA
                 {
                     foreach (var url in server.DiscoveryUrls)
                     {
-                        EndpointDescription selectedEndpoint = CoreClientUtils.SelectEndpoint(url, useSecurity: true);
+                        EndpointDescription selectedEndpoint = CoreClientUtils.SelectEndpoint(url, useSecurity: true, operationTimeout: endpointConfiguration.OperationTimeout);
                         colServers.Add(new OPCServers() { ProgID = selectedEndpoint.Server.ApplicationName.Text, Url = url });
                     }
                 }
@@ -396,6 +396,14 @@ namespace TelneDor.OPC.UA
                     /* *********************************************************************** */
                     var bNew = false;
                     var monitoredMeter = subscription.MonitoredItems.OfType<MonitoredMeter>().FirstOrDefault(i => i.MeterId == objItem.MeterId);
+                    // The server cannot move a monitored item to another node, so a meter given a
+                    // new node gets a new item in place of the old one.
+                    if (monitoredMeter != null && !monitoredMeter.StartNodeId.Equals(new NodeId(objItem.ItemName)))
+                    {
+                        monitoredMeter.Notification -= ObjMonitoredItem_Notification;
+                        subscription.RemoveItem(monitoredMeter);
+                        monitoredMeter = null;
+                    }
                     if (monitoredMeter == null)
                     {
                         bNew = true;
@@ -412,9 +420,8 @@ namespace TelneDor.OPC.UA
                     monitoredMeter.StartNodeId = new NodeId(objItem.ItemName);
                     monitoredMeter.SamplingInterval = objSubscription.UpdateRate;
 
-                    // A new meter is added to the subscription, while an existing one has its
-                    // changed node and interval sent with ModifyItems. Both take effect on
-                    // ApplyChanges.
+                    // A new item is added to the subscription, while an existing one has its
+                    // changed interval sent with ModifyItems. Both take effect on ApplyChanges.
                     if (bNew)
                     {
                         subscription.AddItem(monitoredMeter);
@@ -466,6 +473,7 @@ namespace TelneDor.OPC.UA
                 if (!TryConvertToDouble(value.Value, out double val))
                 {
                     Logger.Error($"Meter Reading: Meter Id: {monitoredMeter.MeterId}, Error Converting Reading to Double: '{value.Value}'");
+                    return;
                 }
                 // The event carries the server's source timestamp, while the throttle uses local
                 // receive time.
@@ -755,17 +763,17 @@ namespace TelneDor.OPC.UA
 
         public void Dispose()
         {
-            _missedReadingTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            _missedReadingTimer.Dispose();
             // Cancelling makes a running timer pass leave its loop and skip restarting the timer.
             _disposingToken.Cancel();
+            _missedReadingTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _missedReadingTimer.Dispose();
             // Clearing subscribers stops readings from being raised after disposal.
             Reading = null; // Clear Event
 
             var validator = _configuration?.CertificateValidator;
             if (validator != null)
             {
-                validator.CertificateValidation -= null;
+                validator.CertificateValidation -= CertificateValidation;
             }
             var sessions = _serverSessions?.Values?.ToList();
             foreach (var session in sessions)

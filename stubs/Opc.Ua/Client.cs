@@ -16,7 +16,7 @@ namespace Opc.Ua.Client
         /// The endpoint of the plant server at this URL: secured when security is asked for and the
         /// server has a certificate.
         /// </summary>
-        public static EndpointDescription SelectEndpoint(string discoveryUrl, bool useSecurity)
+        public static EndpointDescription SelectEndpoint(string discoveryUrl, bool useSecurity, int operationTimeout = -1)
         {
             var server = UaPlant.Server(discoveryUrl) ?? throw new ServiceResultException(StatusCodes.BadNotConnected, "No server at " + discoveryUrl);
             var certificate = useSecurity ? UaPlant.Certificate(server) : null;
@@ -191,14 +191,11 @@ namespace Opc.Ua.Client
         }
 
         /// <summary>
-        /// Applied items whose node changed monitor the new node from now on.
+        /// Applied items keep the node they were created on: only their sampling settings change,
+        /// which are not simulated here.
         /// </summary>
         public void ModifyItems()
         {
-            foreach (var item in MonitoredItems.Where(i => i.ResolvedNodeId != null && !i.ResolvedNodeId.Equals(i.StartNodeId)))
-            {
-                item.Apply();
-            }
         }
 
         public void ApplyChanges()

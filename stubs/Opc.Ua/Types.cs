@@ -288,7 +288,7 @@ namespace Opc.Ua
             _uri = uri;
         }
 
-        public static DiscoveryClient Create(ApplicationConfiguration configuration, Uri uri)
+        public static DiscoveryClient Create(Uri uri, EndpointConfiguration configuration)
         {
             return new DiscoveryClient(uri);
         }

@@ -37,6 +37,32 @@ namespace TelneDor.Tests
 
             WriteMeters(null, null, 13.5, 1);
             Assert.Equal(13.5, _readings.Take(1)[0].MeterValue);
+
+            Write(new { ua = new[] { UA(Url, null, null, Node("ns=2;s=Meters", null, Node("ns=2;s=Meters.M1", "n/a"))) } });
+            Assert.True(_readings.None(1000));
+        }
+
+        [Fact]
+        public void MeterGivenAnotherNodeIsReadFromIt()
+        {
+            WriteMeters(null, null, 1, 2);
+            var client = Client();
+            var subscription = Subscription(200, 1);
+            client.AddSubscription(subscription);
+            _readings.Take(1);
+
+            client.UpdateSubscription(subscription, new OPCItem { ItemName = "ns=2;s=Meters.M2", MeterId = 1 });
+            Assert.Equal((1, 2.0), _readings.Take(1).Select(r => (r.MeterId, r.MeterValue)).Single());
+        }
+
+        [Fact]
+        public void ADisposedClientNoLongerJudgesCertificates()
+        {
+            WriteMeters(Certificate, null, 1, 1);
+            Client(false, new Handler { Accepts = false }).Dispose();
+            _client = new UAClient("test", new IUACredential[0], false, 5000, new Handler { Accepts = true }, _configuration);
+
+            Assert.NotEmpty(_client.GetOPCItems(null, Url));
         }
 
         [Theory]
