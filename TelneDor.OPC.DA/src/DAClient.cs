@@ -29,7 +29,7 @@ namespace TelneDor.OPC.DA
         public DAClient(string custName, bool replaceLocalhost)
         {
             _custName = custName;
-            _replaceLocahost = replaceLocalhost;
+            _replaceLocalhost = replaceLocalhost;
             Logger = LogManager.GetLogger(custName + "_" + typeof(DAClient).FullName);
             Logger.SetCustomerName(custName);
         }
@@ -53,7 +53,7 @@ namespace TelneDor.OPC.DA
         protected object _objValuesLock = new object();
         private Logger Logger;
         private string _custName;
-        private bool _replaceLocahost;
+        private bool _replaceLocalhost;
         protected bool _bSendUpdate;
         protected bool _bInitialized;
         public string _strCustomer = string.Empty;
@@ -84,7 +84,7 @@ namespace TelneDor.OPC.DA
                             ProgID = c.ProgId, 
                             CLSID = c.CLSID.ToString(), 
                             Hostname = c.Host,
-                            Url = GetServerUri(c, hostName, _replaceLocahost)
+                            Url = GetServerUri(c, hostName, _replaceLocalhost)
                         }).ToList();
                 }
             }
@@ -109,22 +109,22 @@ namespace TelneDor.OPC.DA
         /// Returns the OpcServer object that represents the URL. 
         /// If the Server does not yet exist, then a new Server instance is created. 
         /// </summary>
-        protected OpcDaServer GetServerObject(string strKey)
+        protected OpcDaServer GetServerObject(string strUrl)
         {
             // The cache key is lowercased, so URLs that differ only in case share one connection.
-            var strUrl = strKey.ToLower();
+            var strKey = strUrl.ToLower();
             try
             {
-                if (!_dctOPCServers.ContainsKey(strUrl))
+                if (!_dctOPCServers.ContainsKey(strKey))
                 {
-                    var uri = new Uri(strKey);
+                    var uri = new Uri(strUrl);
                     OpcDaServer objSrv = null;
                     // A URL with spaces is resolved by enumerating its host and matching the exact
                     // URL string that GetServerUri produced. The server is then opened by CLSID.
-                    if (strKey.Contains(" "))
+                    if (strUrl.Contains(" "))
                     {
                         Logger.Info("This Url contains spaces. Attempting to connect by CLSID");
-                        var server = GetOPCServers(uri.Host).FirstOrDefault(s => s.Url == strKey);
+                        var server = GetOPCServers(uri.Host).FirstOrDefault(s => s.Url == strUrl);
                         if (server == null) { Logger.Error("Could not find server " + uri.Host); }
                         else{ objSrv = new OpcDaServer(server.CLSID, server.Hostname); }
                     }
@@ -132,18 +132,18 @@ namespace TelneDor.OPC.DA
                     objSrv.Connect();
                     // The server is stored only after Connect succeeds, so a failed connect is
                     // retried on the next call.
-                    _dctOPCServers[strUrl] = objSrv;
+                    _dctOPCServers[strKey] = objSrv;
                     // Lets a server that disconnects be dropped from the cache and reconnected on
                     // a later lookup.
                     objSrv.ConnectionStateChanged += objSrv_ServerStateChanged;
                 }
-                return _dctOPCServers[strUrl];
+                return _dctOPCServers[strKey];
             }
             catch (Exception e)
             {
                 Logger.Error(e);
                 // Clears any entry under this key so the next lookup reconnects.
-                if (_dctOPCServers.ContainsKey(strUrl)) _dctOPCServers.TryRemove(strUrl, out var outVal);
+                if (_dctOPCServers.ContainsKey(strKey)) _dctOPCServers.TryRemove(strKey, out var outVal);
             }
             return null;
         }

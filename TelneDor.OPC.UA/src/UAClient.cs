@@ -47,7 +47,7 @@ namespace TelneDor.OPC.UA
         private const int MAX_ARRAY_LENGTH = 65535;
         private const int MAX_MESSAGE_SIZE = 4 * 1024 * 1024; //4 MB
         private const int MAX_BUFFER_SIZE = 65535; //64 KB
-        private const int CHANNEL_LIEFTIME = 300000; //5 Minutes
+        private const int CHANNEL_LIFETIME = 300000; //5 Minutes
         private const int SECURITY_TOKEN_LIFETIME = 3600000; //1 Hour
         private const int KEEP_ALIVE_COUNT = 10;
         private const int LIFETIME_COUNT = 1000;
@@ -163,7 +163,7 @@ namespace TelneDor.OPC.UA
                     MaxArrayLength = MAX_ARRAY_LENGTH,
                     MaxMessageSize = MAX_MESSAGE_SIZE,
                     MaxBufferSize = MAX_BUFFER_SIZE,
-                    ChannelLifetime = CHANNEL_LIEFTIME,
+                    ChannelLifetime = CHANNEL_LIFETIME,
                     SecurityTokenLifetime = SECURITY_TOKEN_LIFETIME
                 },
                 ClientConfiguration = new ClientConfiguration
@@ -291,7 +291,7 @@ namespace TelneDor.OPC.UA
                 return null;
             }
             // NodeClassMask 0 applies no node class filter.
-            var browser1 = new Browser(session)
+            var browser = new Browser(session)
             {
                 BrowseDirection = BrowseDirection.Forward,
                 NodeClassMask = 0,
@@ -301,13 +301,13 @@ namespace TelneDor.OPC.UA
             };
 
             // A null or blank node id browses from the Objects folder.
-            NodeId strNodeId = ObjectIds.ObjectsFolder; // Default Node in case none is selected.
+            NodeId browseNodeId = ObjectIds.ObjectsFolder; // Default Node in case none is selected.
             if (!string.IsNullOrWhiteSpace(nodeId))
             {
-                strNodeId = new NodeId(nodeId);
+                browseNodeId = new NodeId(nodeId);
             }
  
-            return browser1.Browse(strNodeId).Select(r => new OPCItem
+            return browser.Browse(browseNodeId).Select(r => new OPCItem
                 {
                     ItemName = r.NodeId.ToString(),
                     Name = r.DisplayName.Text,
@@ -380,8 +380,8 @@ namespace TelneDor.OPC.UA
 
         public OPCSubscription FindSubscriptionByName(string strName)
         {
-            _subscriptions.TryGetValue(strName, out var objSubcription);
-            return objSubcription;
+            _subscriptions.TryGetValue(strName, out var objSubscription);
+            return objSubscription;
         }
 
         public void UpdateSubscription(OPCSubscription objSubscription, OPCItem objItem)
@@ -455,8 +455,8 @@ namespace TelneDor.OPC.UA
         private void ObjMonitoredItem_Notification(MonitoredItem monitoredItem, MonitoredItemNotificationEventArgs e)
         {           
             // Items monitor the Value attribute, so each notification carries a data change.
-            var evnt = (MonitoredItemNotification)e.NotificationValue;
-            TakeReading(monitoredItem, evnt.Value, false);
+            var notification = (MonitoredItemNotification)e.NotificationValue;
+            TakeReading(monitoredItem, notification.Value, false);
         }
 
         private void TakeReading(MonitoredItem monitoredItem, DataValue value, bool missed_reading)
@@ -796,13 +796,13 @@ namespace TelneDor.OPC.UA
                 {
                     if (session.Connected)
                     {
-                        foreach (var subcription in session.Subscriptions) 
+                        foreach (var subscription in session.Subscriptions) 
                         {
-                            foreach (var monitoredItem in subcription.MonitoredItems.OfType<MonitoredMeter>())
+                            foreach (var monitoredItem in subscription.MonitoredItems.OfType<MonitoredMeter>())
                             {
                                 intMeterId = monitoredItem.MeterId;
                                 strTag = monitoredItem.StartNodeId.ToString();
-                                var lastUpdateEate = monitoredItem.LastReadingTimeStamp;                                
+                                var lastUpdateDate = monitoredItem.LastReadingTimeStamp;                                
                                 // The token is checked per meter, so a pass stops soon after
                                 // Dispose starts.
                                 if (_disposingToken.IsCancellationRequested) return;
@@ -814,7 +814,7 @@ namespace TelneDor.OPC.UA
                                     // raised for interval plus grace. At 60000 ms that is 65000
                                     // ms. A bad status or a failed read leaves the stamp
                                     // unchanged, so the meter stays due on each pass.
-                                    if (lastUpdateEate.AddMilliseconds(monitoredItem.SamplingInterval + MISSED_READING_GRACE_PERIOD) <= DateTime.Now) 
+                                    if (lastUpdateDate.AddMilliseconds(monitoredItem.SamplingInterval + MISSED_READING_GRACE_PERIOD) <= DateTime.Now) 
                                     {
                                         DataValue dataValue = null;
                                         try

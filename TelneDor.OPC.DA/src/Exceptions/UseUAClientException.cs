@@ -7,7 +7,7 @@ namespace TelneDor.OPC.DA.Exceptions
     /// </summary>
     public class UseUAClientException : Exception
     {
-        public UseUAClientException(string str) : base(str)
+        public UseUAClientException(string message) : base(message)
         {
         }
     }

@@ -308,13 +308,13 @@ namespace TelneDor.OPC.Client
                                     if (osSubscription.Items.Count > 1)
                                     {
                                         Logger.Info("Removing Item from Subscription: " + osSubscription.Name + " " + item.PLCTag);
-                                        var newItem = new OPCItem
+                                        var itemToRemove = new OPCItem
                                         {
                                             ItemName = item.PLCTag,
                                             ItemPath = item.PLCTag,
                                             MeterId = item.MeterId
                                         };
-                                        _objPLC.RemoveItemFromSubscription(osSubscription, newItem);
+                                        _objPLC.RemoveItemFromSubscription(osSubscription, itemToRemove);
                                     }
                                     else if (osSubscription.Items.Count == 1)
                                     {
