@@ -41,7 +41,7 @@ namespace TelneDor.IPC
                         {
                             using (TcpClient client = tcpListener.AcceptTcpClient())
                             {
-                                if (IPAddress.Parse(((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString()).Equals(Loopback))
+                                if (((IPEndPoint)client.Client.RemoteEndPoint).Address.Equals(Loopback))
                                 {
                                     HandleConnection(client);
                                 }

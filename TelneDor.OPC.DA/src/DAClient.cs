@@ -143,7 +143,7 @@ namespace TelneDor.OPC.DA
             {
                 Logger.Error(e);
                 // Clears any entry under this key so the next lookup reconnects.
-                if (_dctOPCServers.ContainsKey(strKey)) _dctOPCServers.TryRemove(strKey, out var outVal);
+                if (_dctOPCServers.ContainsKey(strKey)) _dctOPCServers.TryRemove(strKey, out _);
             }
             return null;
         }
@@ -463,7 +463,7 @@ namespace TelneDor.OPC.DA
                 svr.Dispose();
                 // The entry is found by the server itself, since the URL it is cached under may
                 // differ from its Uri (another host name, or a server opened by CLSID).
-                foreach (var entry in _dctOPCServers.Where(e => e.Value == svr)) _dctOPCServers.TryRemove(entry.Key, out var outVal);
+                foreach (var entry in _dctOPCServers.Where(e => e.Value == svr)) _dctOPCServers.TryRemove(entry.Key, out _);
             }
         }
 

@@ -153,7 +153,7 @@ namespace TelneDor.OPC.UA
                     },
                     AutoAcceptUntrustedCertificates = false,
                     AddAppCertToTrustedStore = true,
-                    MinimumCertificateKeySize = 2048
+                    MinimumCertificateKeySize = MIN_KEY_LENGTH
                 },
                 TransportQuotas = new TransportQuotas
                 {
@@ -503,7 +503,7 @@ namespace TelneDor.OPC.UA
         {
             // The name is removed from the local table first. The method returns true only if the
             // name was tracked and a session to its server exists.
-            if (_subscriptions.TryRemove(objSubs.Name, out var subs))
+            if (_subscriptions.TryRemove(objSubs.Name, out _))
             {
                 var session = GetServerSession(objSubs.ServerUrl);
                 if (session != null)
@@ -560,7 +560,7 @@ namespace TelneDor.OPC.UA
 
         public bool CheckIfSubscriptionExists(string strSubName)
         {
-            return _subscriptions.TryGetValue(strSubName, out var objSubs);
+            return _subscriptions.TryGetValue(strSubName, out _);
         }
 
         private Session GetServerSession(string strUrl)        
@@ -744,7 +744,7 @@ namespace TelneDor.OPC.UA
         {
             // The session is removed from the table before closing, so other callers connect
             // afresh instead of reusing it.
-            _serverSessions.TryRemove(session.Endpoint.EndpointUrl, out var theSession);
+            _serverSessions.TryRemove(session.Endpoint.EndpointUrl, out _);
             var strUrl = session.Endpoint.EndpointUrl;
             session.Notification -= null;
             session.PublishError -= null;

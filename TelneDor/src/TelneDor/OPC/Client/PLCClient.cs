@@ -58,9 +58,9 @@ namespace TelneDor.OPC.Client
             _username = customer.Username;
             _password = customer.Password;
 
-            // 40 * 3000 = 120000 ms, which is two minutes. System.Timers.Timer repeats by default,
-            // so the timer fires every two minutes once enabled.
-            _objTimer = new Timer(40 * 3000);
+            // Two minutes. System.Timers.Timer repeats by default, so the timer fires every two
+            // minutes once enabled.
+            _objTimer = new Timer(2 * 60 * 1000);
             // The timer stays off until InitSubscription has loaded the full item list.
             _objTimer.Enabled = false;
             _objTimer.Elapsed += OnTimerElapsed;
@@ -116,12 +116,6 @@ namespace TelneDor.OPC.Client
         /// </summary>
         public async Task<Cookie> GetAuthCookie()
         {
-            var param = new Dictionary<string, string>
-            {
-                {"UserName",    _username },
-                {"CustomerName", _strCust }
-            };
-
             return await AuthenticateUser();
         }
 
@@ -385,7 +379,7 @@ namespace TelneDor.OPC.Client
         {
             if (_objTimer != null)
             {
-                _objTimer.Elapsed -= OnTimerElapsed; ;
+                _objTimer.Elapsed -= OnTimerElapsed;
                 _objTimer.Stop();
                 _objTimer.Dispose();
             }
